@@ -23,7 +23,7 @@ namespace Example
             {
                 kactus.AsignaEmpresa(new object[] { "SQLOLEDB.1", args[0], "EJEMPLO", "kactus", "kactus" });
                 foreach (object[] pDataIN in new[] {
-                    new object[] { "CREATE TABLE IF NOT EXISTS EMPLEADOS(COD_EMPL INTEGER PRIMARY KEY, NOM_EMPL TEXT)", 0, 0 },
+                    new object[] { "CREATE TABLE IF NOT EXISTS EMPLEADOS(COD_EMPL INTEGER, NOM_EMPL TEXT)", 0, 0 },
                     new object[] { "INSERT INTO EMPLEADOS VALUES (?, ?), (?, ?)", 0, 4, 1, "Ana", 2, "Luis" },
                     new object[] { "SELECT * FROM EMPLEADOS", 0, 0 } })
                 {
