@@ -21,8 +21,7 @@ namespace AppServer
 
         static void Main(string[] args)
         {
-            Abrir(args[0]);
-            Console.WriteLine("KNmIcbhcWCF escuchando en net.tcp://127.0.0.1:" + args[0] + "/KNmIcbhcWCF");
+            Console.WriteLine("KNmIcbhcWCF escuchando en " + Abrir(args[0]).Description.Endpoints[0].Address);
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -213,13 +212,14 @@ namespace AppServer
             {
                 var delta = new DataTable();
                 delta.ReadXml(new MemoryStream((byte[])Delta));
+                var columnas = delta.Columns.Cast<DataColumn>();
+                string insert = "INSERT INTO " + ProviderName + " (" + string.Join(", ", columnas.Select(c => c.ColumnName)) + ") VALUES (" + string.Join(", ", columnas.Select(c => "?")) + ")";
                 string primero = null;
                 foreach (DataRow fila in delta.Rows)
                 {
                     try
                     {
-                        Comando(con, "INSERT INTO " + ProviderName + " (" + string.Join(", ", delta.Columns.Cast<DataColumn>().Select(c => c.ColumnName)) + ") VALUES ("
-                            + string.Join(", ", delta.Columns.Cast<DataColumn>().Select(c => "?")) + ")", fila.ItemArray).ExecuteNonQuery();
+                        Comando(con, insert, fila.ItemArray).ExecuteNonQuery();
                     }
                     catch (SqliteException e)
                     {
