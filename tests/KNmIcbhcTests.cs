@@ -83,6 +83,10 @@ namespace Tests
             Assert.Equal(0, k.ProgramLogin(new object[] { "admin", "clave" }, out pDataOUT, out pStError));
             Assert.Equal("admin", ((object[])pDataOUT)[0]);
             Assert.IsType<DateTime>(((object[])pDataOUT)[1]);
+
+            g_servidor.Host.Abort();
+            Assert.Equal(1, k.ProgramLogin(new object[] { "admin", "clave" }, out pDataOUT, out pStError));
+            g_servidor.Host = KNmIcbhcWCF.Abrir(g_servidor.Puerto);
         }
 
         [Fact]
