@@ -12,9 +12,9 @@ namespace KNmIcbhcBD
         /// <summary>
         /// Setea el ip y el puerto del server
         /// </summary>
-        /// <param name="valueA">IP del servidor</param>
-        /// <param name="valueB">Puerto del servidor</param>
-        void Set_Appserver(string valueA, string valueB);
+        /// <param name="ip">IP del servidor</param>
+        /// <param name="puerto">Puerto del servidor</param>
+        void Set_Appserver(string ip, string puerto);
 
         /// <summary>
         /// Login de programas
@@ -125,26 +125,26 @@ namespace KNmIcbhcBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_ip;
+        private string g_puerto;
 
         public KNmIcbhc() { }
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_ip, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string ip, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_ip = ip;
+            g_puerto = puerto;
 
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmIcbhcWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmIcbhcWCF>(ip, puerto).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
