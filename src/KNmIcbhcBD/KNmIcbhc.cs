@@ -151,8 +151,7 @@ namespace KNmIcbhcBD
         {
             try
             {
-                object r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return r?? DBNull.Value;
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -161,14 +160,12 @@ namespace KNmIcbhcBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return r ?? DBNull.Value;
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (System.TimeoutException)
             {
                 InicializaServer();
-                object r = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return r ?? DBNull.Value;
+                return com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData) ?? DBNull.Value;
             }
             catch (Exception ex)
             {
@@ -511,8 +508,7 @@ namespace KNmIcbhcBD
             try
             {
                 object[] pDatIN = (object[])pDataIN;
-                Int32 r = com.GenerarRMT(pDatIN);
-                return r;
+                return com.GenerarRMT(pDatIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
